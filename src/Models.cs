@@ -355,8 +355,8 @@ static class Models
         var mode = code == 206 && have > 0 ? FileMode.Append : FileMode.Create;
         if (mode == FileMode.Create)
             have = 0;
-        await using var src = await res.Content.ReadAsStreamAsync(ct);
-        await using var dst = new FileStream(part, mode, FileAccess.Write, FileShare.None, 1 << 20);
+        using var src = await res.Content.ReadAsStreamAsync(ct);
+        using var dst = new FileStream(part, mode, FileAccess.Write, FileShare.None, 1 << 20);
         var buf = new byte[1 << 20];
         long last = 0;
         int n;
@@ -381,7 +381,7 @@ static class Models
 
     static async Task<string> Sha(string f, CancellationToken ct)
     {
-        await using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
+        using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
         var h = await SHA256.HashDataAsync(s, ct);
         return Convert.ToHexString(h).ToLowerInvariant();
     }

@@ -91,7 +91,7 @@ internal static class SelfTest
     {
         try
         {
-            await using var fs = new FileStream(Path.Combine(dir, name), FileMode.Create);
+            using var fs = new FileStream(Path.Combine(dir, name), FileMode.Create);
             await w.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
         }
         catch (Exception e) { Note("screenshot " + name + ": " + e.Message); }
