@@ -37,7 +37,7 @@ static class Fonts
     }
 
     /// <summary>The family names of the fonts in one file (a collection holds several) that cover Arabic.</summary>
-    internal static IEnumerable<string> ArabicFamilies(byte[] d)
+    static IEnumerable<string> ArabicFamilies(byte[] d)
     {
         uint[] starts = U32(d, 0) == 0x74746366 ? [.. Enumerable.Range(0, (int)U32(d, 8)).Select(i => U32(d, 12 + 4 * i))] : [0];
         foreach (var s in starts)

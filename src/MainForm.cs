@@ -229,12 +229,13 @@ sealed class MainForm : Form
             file = Path.GetFullPath(Path.Combine(webDir, Uri.UnescapeDataString(path).TrimStart('/')));
             if (!file.StartsWith(webDir + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file)) file = null;
         }
-        return file is null ? Response(null, null) : Response(File.OpenRead(file), Mime(file));
+        return file is null ? NotFound() : Response(File.OpenRead(file), Mime(file));
     }
 
-    CoreWebView2WebResourceResponse Response(Stream content, string mime) => content is null
-        ? web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "")
-        : web.CoreWebView2.Environment.CreateWebResourceResponse(content, 200, "OK", "Content-Type: " + mime);
+    CoreWebView2WebResourceResponse Response(Stream content, string mime)
+        => web.CoreWebView2.Environment.CreateWebResourceResponse(content, 200, "OK", "Content-Type: " + mime);
+
+    CoreWebView2WebResourceResponse NotFound() => web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
 
     static string Mime(string file) => Path.GetExtension(file).ToLowerInvariant() switch
     {
