@@ -169,7 +169,7 @@ internal static class SelfTest
         await Shot(w, dir, "shot-4-downloaded.png");
         // Closes the Engines dialog if it is still open, so it is not on screen for the later
         // steps. This runs even when the download step failed.
-        await Eval(w, @"if (KR.ENG.dlg && !KR.ENG.dlg.closed) KR.ENG.dlg.close(true); return 1;", 30);
+        await Step("closing the Engines dialog", () => Eval(w, @"if (KR.ENG.dlg && !KR.ENG.dlg.closed) KR.ENG.dlg.close(true); return 1;", 30));
 
         await Step("LaMa runs in the page", async () =>
         {

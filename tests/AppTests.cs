@@ -106,5 +106,7 @@ public class AppTests
         Assert.StartsWith("note JALVEVO 2.6.2", output);
         Assert.Contains("FAIL the editor: the WebView2 stand-in runs no script", output);
         Assert.NotEqual(0, p.ExitCode);
+        // A page that answers no script still lets every step run to the report and its count.
+        Assert.Contains($"done: {p.ExitCode} FAIL", File.ReadAllText(Path.Combine(dir, "selftest-report.txt")));
     }
 }
