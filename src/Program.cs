@@ -1,4 +1,3 @@
-using Jalvevo;
 using Valnovik.Common;
 
 namespace Jalvevo;
