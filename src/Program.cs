@@ -64,8 +64,7 @@ internal static class Program
         Job job = null;
         if (FileToOpen is not null)
         {
-            var (opened, err) = Img.JobFromFile(FileToOpen);
-            job = opened;
+            (job, var err) = Img.JobFromFile(FileToOpen);
             // A file that fails to open shows its error at start.
             if (job is null && err is not null) MainForm.StartNote = err;
         }

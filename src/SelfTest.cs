@@ -180,11 +180,10 @@ internal static class SelfTest
 
         await Step("Save into a folder", async () =>
         {
-            string dq = Img.Slash(dir);
             // The folder is passed as a JSON string literal so backslashes and quotes in the path
             // stay valid inside the script.
             var r = await Eval(w, @"const c = KR.flatten(); const b64 = await KR.bridge.canvasB64(c);
-              return await KR.bridge.call('file.write', { dir: " + JsonSerializer.Serialize(dq) + @", name: 'saved.png', data: b64, replace: true });");
+              return await KR.bridge.call('file.write', { dir: " + JsonSerializer.Serialize(Img.Slash(dir)) + @", name: 'saved.png', data: b64, replace: true });");
             string saved = Path.Combine(dir, "saved.png");
             // A file of 1000 bytes or less counts as a failed save even when the bridge reports
             // ok.
