@@ -17,8 +17,8 @@ internal static class Program
     {
         ValnovikApp.Initialize();
 
-        // Self-test mode: raise a project, probe it, write a report, exit 0/1. Bypassing
-        // SelfInstall means headless runs never create shortcuts.
+        // Self-test mode: open the check picture, probe the page, write a report, exit with the
+        // fail count. Bypassing SelfInstall means headless runs never create shortcuts.
         int i = Array.IndexOf(args, "--selftest");
         // A "--selftest" flag without a directory after it falls through to a normal launch.
         if (i >= 0 && i + 1 < args.Length)
