@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Jalvevo;
 
-// J1, J2, J3, J12, J13 and J15: the program's start, its windows and what it opens.
+// The program's start, its windows and what it opens.
 public class AppTests
 {
     [Fact]

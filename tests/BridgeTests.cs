@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Jalvevo;
 
-// J4 to J11: each call and request of the page, in through the WebView2 stand-in, out as the page reads it.
+// Each call and request of the page, in through the WebView2 stand-in, out as the page reads it.
 public class BridgeTests
 {
     [Fact]
